@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 using Microsoft.Win32;
 
@@ -24,12 +26,12 @@ namespace SolraBex.ShelterDesktop
             if (string.IsNullOrWhiteSpace(steam)) steam = Path.Combine(Environment.GetFolderPath(
                 Environment.SpecialFolder.ProgramFilesX86), "Steam");
             var libs = new List<string> { steam }; string vdf = Path.Combine(steam, "steamapps", "libraryfolders.vdf");
-            if (File.Exists(vdf)) foreach (System.Text.RegularExpressions.Match m in
-                System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(vdf), "\"path\"\\s+\"([^\"]+)\""))
+            if (File.Exists(vdf)) foreach (Match m in
+                Regex.Matches(File.ReadAllText(vdf), "\"path\"\\s+\"([^\"]+)\""))
                     libs.Add(m.Groups[1].Value.Replace("\\\\", "\\"));
             // The default library may also be listed in the vdf, and paths compare
             // case-insensitively.
-            foreach (string lib in System.Linq.Enumerable.Distinct(libs, StringComparer.OrdinalIgnoreCase))
+            foreach (string lib in libs.Distinct(StringComparer.OrdinalIgnoreCase))
             { string p = Path.Combine(lib, "steamapps", "common", "Fallout Shelter");
               if (File.Exists(Path.Combine(p, "FalloutShelter.exe"))) return Path.GetFullPath(p); }
             return null;
